@@ -113,7 +113,7 @@ internal class DispatchMonitoringService : BackgroundService
                         logger.LogCritical(ex, "Critical unhandled exception occurred in file change handler. Message: {Message}. Terminating the service.", ex.Message);
                         // Exiting with a non-zero code lets the service manager's recovery
                         // settings restart the service.
-                        Environment.Exit(1); // Failure, stop the process to trigger service start.
+                        System.Environment.Exit(1); // Failure, stop the process to trigger service start.
                     }
                 }
 
@@ -132,7 +132,7 @@ internal class DispatchMonitoringService : BackgroundService
                     {
                         logger.LogCritical(ex, "Critical unhandled exception occurred in file system watcher error handler. Message: {Message}. Terminating the service.",
                             ex.Message);
-                        Environment.Exit(1); // Failure, stop the process to trigger service start.
+                        System.Environment.Exit(1); // Failure, stop the process to trigger service start.
                     }
                 }
 
@@ -147,7 +147,7 @@ internal class DispatchMonitoringService : BackgroundService
         {
             logger.LogCritical(ex, "Critical unhandled exception occurred. Message: {Message}. " +
                 "Terminating the service.", ex.Message);
-            Environment.Exit(1); // Failure, stop the process to trigger service start.
+            System.Environment.Exit(1); // Failure, stop the process to trigger service start.
         }
     }
 
