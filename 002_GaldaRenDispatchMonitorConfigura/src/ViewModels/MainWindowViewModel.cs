@@ -43,11 +43,16 @@ namespace GaldaRen.DispatchMonitor.Configurator.ViewModels
 
         public MainWindowViewModel(
             ILogger<MainWindowViewModel> logger, 
-            IConfigurationService configurationService
+            IConfigurationService configurationService,
+            IConfigurationValidator configurationValidator
         ) : base(logger)
         {
             this.Commands = new RelayCommands(this);
             this.ConfigurationService = configurationService;
+            this.ConfigurationValidator = configurationValidator;
+            // Each setting is checked on start and again whenever one of them changes.
+            this.Configuration.PropertyChanged += (_, _) => this.Validate();
+            this.Validate();
             // Set after construction so HasErrors, which calls ToUpper on this value, never sees
             // null and starts as no error.
             this.IsLatestConfigurationSaved = "No changes made";
@@ -55,6 +60,20 @@ namespace GaldaRen.DispatchMonitor.Configurator.ViewModels
 
         public IRelayCommands Commands { get; }
         public IConfigurationService ConfigurationService { get; }
+        public IConfigurationValidator ConfigurationValidator { get; }
+
+        /// <summary>
+        /// The settings that the window edits.
+        /// </summary>
+        public ConfigurationModel Configuration => this.ConfigurationService.Get();
+
+        private void Validate()
+        {
+            this.DirectoryToTrackValidationResult = this.ConfigurationValidator.ValidateDirectoryToTrack(this.Configuration.DirectoryToTrack).Error ?? "";
+            this.FileChangeToTrackValidationResult = this.ConfigurationValidator.ValidateFileChangeToTrack(this.Configuration.FileChangeToTrack).Error ?? "";
+            this.ApiKeyValidationResult = this.ConfigurationValidator.ValidateApiKey(this.Configuration.ApiKey).Error ?? "";
+            this.EnvironmentValidationResult = this.ConfigurationValidator.ValidateEnvironment(this.Configuration.Environment).Error ?? "";
+        }
 
         /// <summary>
         /// Any non-empty validation message counts as an error, and so does a save status
