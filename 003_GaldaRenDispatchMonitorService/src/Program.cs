@@ -19,7 +19,7 @@ public class Program
             {
                 options.ServiceName = "GaldaRen Dispatch Monitor Service";
             });
-            builder.Services.AddHostedService<DispatchMonitoringService>().AddServices().AddHttpClients().Configure<ServiceConfigurationOptions>(builder.Configuration.GetSection("ServiceConfiguration"));
+            builder.Services.AddHostedService<DispatchMonitoringService>().AddServices().AddHttpClients().Configure<ServiceConfigurationOptions>(builder.Configuration.GetSection(ServiceConfigurationOptions.Key));
             // Lets the event log provider read its settings, such as source name, from the Logging
             // configuration section.
             LoggerProviderOptions.RegisterProviderOptions<EventLogSettings, EventLogLoggerProvider>(builder.Services);
