@@ -54,7 +54,7 @@ public class ConfiguratorTests : IDisposable
         viewModel.Configuration.Environment = Common.Environment.Production;
 
         viewModel.Commands.SaveConfigurationCommand.Execute(null);
-        Assert.StartsWith("Configuration was last saved ", viewModel.IsLatestConfigurationSaved);
+        Assert.StartsWith("Configuration was last saved ", viewModel.SaveStatus);
         Assert.False(viewModel.HasErrors);
         Assert.Equal(CommonTests.Valid with { FileChangeToTrack = FileChangeEvent.Changed, Environment = Common.Environment.Production },
             CommonTests.Manager.TryGetConfiguration());
@@ -63,8 +63,8 @@ public class ConfiguratorTests : IDisposable
         File.Delete(CommonTests.FilePath);
         Directory.CreateDirectory(CommonTests.FilePath);
         viewModel.Commands.SaveConfigurationCommand.Execute(null);
-        Assert.StartsWith("ERROR saving configuration ", viewModel.IsLatestConfigurationSaved);
-        Assert.Contains(CommonTests.FilePath, viewModel.IsLatestConfigurationSaved);
+        Assert.StartsWith("ERROR saving configuration ", viewModel.SaveStatus);
+        Assert.Contains(CommonTests.FilePath, viewModel.SaveStatus);
         Assert.True(viewModel.HasErrors);
     }
 }

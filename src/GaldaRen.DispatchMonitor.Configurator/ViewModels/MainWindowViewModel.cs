@@ -18,7 +18,7 @@ namespace GaldaRen.DispatchMonitor.Configurator.ViewModels
         string FileChangeToTrackValidationResult { get; set; }
         string ApiKeyValidationResult { get; set; }
         string EnvironmentValidationResult { get; set; }
-        string IsLatestConfigurationSaved { get; set; }
+        string SaveStatus { get; set; }
     }
 
     public partial class MainWindowViewModel : ViewModelBase, IMainWindowViewModel
@@ -39,7 +39,7 @@ namespace GaldaRen.DispatchMonitor.Configurator.ViewModels
         private string _environmentValidationResult = "";
         
         [ObservableProperty]
-        private string _isLatestConfigurationSaved = "";
+        private string _saveStatus = "";
 
         public MainWindowViewModel(
             ILogger<MainWindowViewModel> logger, 
@@ -55,7 +55,7 @@ namespace GaldaRen.DispatchMonitor.Configurator.ViewModels
             this.Validate();
             // Set after construction so HasErrors, which calls ToUpper on this value, never sees
             // null and starts as no error.
-            this.IsLatestConfigurationSaved = "No changes made";
+            this.SaveStatus = "No changes made";
         }
 
         public IRelayCommands Commands { get; }
@@ -84,7 +84,7 @@ namespace GaldaRen.DispatchMonitor.Configurator.ViewModels
                                  !string.IsNullOrEmpty(this.FileChangeToTrackValidationResult) || 
                                  !string.IsNullOrEmpty(this.ApiKeyValidationResult) || 
                                  !string.IsNullOrEmpty(this.EnvironmentValidationResult) || 
-                                 this.IsLatestConfigurationSaved.ToUpper().Contains("ERROR");
+                                 this.SaveStatus.ToUpper().Contains("ERROR");
 
         protected override void OnPropertyChanged(System.ComponentModel.PropertyChangedEventArgs e)
         {
@@ -92,7 +92,7 @@ namespace GaldaRen.DispatchMonitor.Configurator.ViewModels
             // HasErrors is computed and raises no change event of its own, so it is re-announced
             // whenever an input it reads changes. The match is on the name fragment
             // "ValidationResult", so renaming those properties breaks this.
-            if (e.PropertyName != null && (e.PropertyName.Contains("ValidationResult") || e.PropertyName == nameof(this.IsLatestConfigurationSaved)))
+            if (e.PropertyName != null && (e.PropertyName.Contains("ValidationResult") || e.PropertyName == nameof(this.SaveStatus)))
             {
                 this.OnPropertyChanged(nameof(this.HasErrors));
             }
@@ -157,11 +157,11 @@ namespace GaldaRen.DispatchMonitor.Configurator.ViewModels
                 try
                 {
                     ((MainWindowViewModel)this.ViewModel).ConfigurationService.Save();
-                    ((MainWindowViewModel)this.ViewModel).IsLatestConfigurationSaved = $"Configuration was last saved {DateTime.Now:MM-dd-yyyy hh:mm tt zzz}";
+                    ((MainWindowViewModel)this.ViewModel).SaveStatus = $"Configuration was last saved {DateTime.Now:MM-dd-yyyy hh:mm tt zzz}";
                 }
                 catch (Exception ex)
                 {
-                    ((MainWindowViewModel)this.ViewModel).IsLatestConfigurationSaved = $"ERROR saving configuration {DateTime.Now:MM-dd-yyyy hh:mm tt zzz}: {ex.Message}";
+                    ((MainWindowViewModel)this.ViewModel).SaveStatus = $"ERROR saving configuration {DateTime.Now:MM-dd-yyyy hh:mm tt zzz}: {ex.Message}";
                 }
             }
         }
